@@ -65,9 +65,10 @@ namespace EmbeddedHttpServer {
         /// Le chemin identique gagne, sinon un chemin dont chaque segment '*' vaut un segment
         /// </summary>
         private HttpResource FindResource(string path) {
-            string[] parts = path.TrimStart('/').Split('/');
+            string wanted = path.TrimStart('/');
+            string[] parts = wanted.Split('/');
             lock (_Resources) {
-                return _Resources.FirstOrDefault(r => r.Path.TrimStart('/') == path.TrimStart('/'))
+                return _Resources.FirstOrDefault(r => r.Path.TrimStart('/') == wanted)
                     ?? _Resources.FirstOrDefault(r => {
                         string[] resourceParts = r.Path.TrimStart('/').Split('/');
                         return resourceParts.Length == parts.Length && resourceParts.Zip(parts, (a, b) => a == "*" || a == b).All(ok => ok);

@@ -70,15 +70,13 @@ namespace WebServiceCore.RestApi {
                     }
                     RestApiParamAttribute paramAttr = param.GetCustomAttribute<RestApiParamAttribute>();
                     string description = param.GetCustomAttribute<RestApiDocAttribute>()?.Description;
-                    if (route.Path.Contains("/{" + param.Name + "}")) {
-                        operation.Parameters.Add(new OpenApiParameter() { Name = param.Name, In = ParameterLocation.Path, Required = true, Description = description, Deprecated = paramAttr?.Obsolete ?? false, Schema = BuildSchema(param.ParameterType) });
-                    }
-                    else if (paramAttr?.Location == ParamLocation.Body) {
+                    bool inPath = route.Path.Contains("/{" + param.Name + "}");
+                    if (!inPath && paramAttr?.Location == ParamLocation.Body) {
                         operation.RequestBody = new OpenApiRequestBody() { Description = description, Required = !param.HasDefaultValue };
                         operation.RequestBody.Content["application/json"] = new OpenApiMediaType() { Schema = BuildSchema(param.ParameterType) };
                     }
                     else {
-                        operation.Parameters.Add(new OpenApiParameter() { Name = param.Name, In = ParameterLocation.Query, Required = !param.HasDefaultValue, Description = description, Deprecated = paramAttr?.Obsolete ?? false, Schema = BuildSchema(param.ParameterType) });
+                        operation.Parameters.Add(new OpenApiParameter() { Name = param.Name, In = inPath ? ParameterLocation.Path : ParameterLocation.Query, Required = inPath || !param.HasDefaultValue, Description = description, Deprecated = paramAttr?.Obsolete ?? false, Schema = BuildSchema(param.ParameterType) });
                     }
                 }
                 OpenApiResponse response = new OpenApiResponse() { Description = route.Method.ReturnParameter.GetCustomAttribute<RestApiDocAttribute>()?.Description ?? "OK" };
