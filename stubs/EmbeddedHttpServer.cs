@@ -331,7 +331,7 @@ namespace EmbeddedHttpServer.Core {
             };
         }
 
-        public HttpResourceFromCallback(string path, HttpCallbackAsync callback) : base(path) {
+        protected HttpResourceFromCallback(string path, HttpCallbackAsync callback) : base(path) {
             _Callback = callback;
         }
 

@@ -1,3 +1,4 @@
+using EmbeddedHttpServer;
 using EmbeddedHttpServer.Exceptions;
 using System;
 using System.IO;
@@ -134,6 +135,7 @@ namespace WebServiceCore.Tests {
                     return tracked;
                 });
                 m.AddAPIFromType("Inj", "Inj", typeof(Injected));
+                Assert.IsType<HttpServer>(m.GetAPIInstance(typeof(HttpServer)));
             });
             Assert.Equal("\"fourni ouvert\"", (await client.Call("GET", "/Inj/Name")).Body);
             Assert.True(tracked.Disposed);

@@ -23,11 +23,11 @@ namespace WebServiceCore.API
 
         protected void OnResolvePlugsInstance(ResolvePlugsInstanceEventArgs args)
         {
-            // Any request for HttpServer or a subclass gets this manager, set before handlers run
-            // so they can see it or replace it.
+            // Any request for HttpServer or a subclass gets the server of the event, set before
+            // handlers run so they can see it or replace it.
             if (args.AskingType == typeof(HttpServer) || args.AskingType.IsSubclassOf(typeof(HttpServer)))
             {
-                args.InstanceResolved = this;
+                args.InstanceResolved = args.HttpServer;
             }
 
             // Subscribers run after the built-in match and may overwrite InstanceResolved; the

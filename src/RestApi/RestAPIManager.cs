@@ -361,7 +361,7 @@ namespace WebServiceCore.RestApi {
             _HttpServer.AddResource(new HttpResourceFromManifest("/api/doc.css", "WebServiceCore.RestApi.Resources.doc.css", cachePolicy: HttpZipTransferPolicy.Never));
 
             // Générer une documentation de base si pas de paramètres
-            _HttpServer.AddResource(new HttpResourceFromCallback(
+            _HttpServer.AddResource(new HttpResourceFromCallbackAsync(
                 docPath,
                 async (HttpResponse lnk) => {
                     string apiName = "Index";
