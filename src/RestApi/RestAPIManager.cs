@@ -76,7 +76,7 @@ namespace WebServiceCore.RestApi {
         }
 
         protected virtual RestApiResult<WebSession> OnSessionOpenRequired(HttpResponse lnk, string sessionUid, string sessionSecret) {
-            return (RestApiResult<WebSession>)new RestApiResult(HttpStatusCode.NotImplemented, (string)null);
+            return (RestApiResult<WebSession>)new RestApiResult(HttpStatusCode.NotImplemented);
         }
 
         /// <summary>
@@ -525,7 +525,6 @@ namespace WebServiceCore.RestApi {
 
         public void PublishDoc(string docName, string apiPath, string docPath, bool generatePrivateDoc) {
             var doc = _Documentation[docName];
-            var basePath = apiPath;
             // The bare doc path redirects to the trailing-slash form so the relative Swagger UI
             // file links resolve.
             _HttpServer.AddResource(new HttpResourceRedirection(docPath, docPath + "/", true));
@@ -543,7 +542,7 @@ namespace WebServiceCore.RestApi {
                 }
                 hosts.Add("https://" + lnk.Request.URI.Host + ":" + lnk.GetSSLPort());
                 // The OpenAPI document is rebuilt per request since hosts come from the request.
-                var openApi = BuildOADoc(lnk.Request, "Polaris " + docName, basePath, hosts, doc, generatePrivateDoc);
+                var openApi = BuildOADoc(lnk.Request, "Polaris " + docName, apiPath, hosts, doc, generatePrivateDoc);
                 using (StreamWriter docTxt = new StreamWriter(lnk.ConfigureResponseStream("application/json; charset=utf-8", HttpStatusCode.OK, 10))) {
                     openApi.SerializeAsV2(new OpenApiJsonWriter(docTxt));
                 }
@@ -555,7 +554,7 @@ namespace WebServiceCore.RestApi {
                     hosts.Add("http://" + lnk.Request.URI.Host + ":" + lnk.Request.URI.Port);
                 }
                 hosts.Add("https://" + lnk.Request.URI.Host + ":" + lnk.GetSSLPort());
-                var openApi = BuildOADoc(lnk.Request, "Polaris " + docName, basePath, hosts, doc, generatePrivateDoc);
+                var openApi = BuildOADoc(lnk.Request, "Polaris " + docName, apiPath, hosts, doc, generatePrivateDoc);
                 using (StreamWriter docTxt = new StreamWriter(lnk.ConfigureResponseStream("application/json; charset=utf-8", HttpStatusCode.OK, 10))) {
                     openApi.SerializeAsV3(new OpenApiJsonWriter(docTxt));
                 }
@@ -567,7 +566,7 @@ namespace WebServiceCore.RestApi {
                     hosts.Add("http://" + lnk.Request.URI.Host + ":" + lnk.Request.URI.Port);
                 }
                 hosts.Add("https://" + lnk.Request.URI.Host + ":" + lnk.GetSSLPort());
-                var openApi = BuildOADoc(lnk.Request, "Polaris " + docName, basePath, hosts, doc, generatePrivateDoc);
+                var openApi = BuildOADoc(lnk.Request, "Polaris " + docName, apiPath, hosts, doc, generatePrivateDoc);
                 using (StreamWriter docTxt = new StreamWriter(lnk.ConfigureResponseStream("application/x-yaml", HttpStatusCode.OK, 10))) {
                     openApi.SerializeAsV3(new OpenApiYamlWriter(docTxt));
                 }
@@ -736,10 +735,9 @@ namespace WebServiceCore.RestApi {
                     lnk.Request.ReinitSession(currentOpenedSession);
 
                     // Check security permissions on API and method
-                    var currentSession = currentOpenedSession;
                     // Anonymous calls pass this check; only an identified session is limited to
                     // its granted API names.
-                    if (currentSession != null && !currentSession.GrantedApi.Contains(resource.ApiName)) {
+                    if (currentOpenedSession != null && !currentOpenedSession.GrantedApi.Contains(resource.ApiName)) {
                         ConfigureResponse(lnk, HttpStatusCode.Forbidden, returnEncoding, new RestApiError(string.Format("Accès non autorisé à l'API {0}", resource.ApiName)));
                         return;
                     }
@@ -747,11 +745,11 @@ namespace WebServiceCore.RestApi {
                     // Rights on the method force identification: no session gives 401, missing
                     // rights give 403.
                     if (resource.NeededRights != null) {
-                        if (currentSession == null) {
+                        if (currentOpenedSession == null) {
                             ConfigureResponse(lnk, HttpStatusCode.Unauthorized, returnEncoding, new RestApiError("Vous devez vous identifier pour avoir accès à cette ressource."));
                             return;
                         }
-                        Rights currentRights = currentSession.RightsV2;
+                        Rights currentRights = currentOpenedSession.RightsV2;
                         if (currentRights == null || !currentRights.ContainsAll(resource.NeededRights)) {
                             ConfigureResponse(lnk, HttpStatusCode.Forbidden, returnEncoding, new RestApiError("Vous ne disposez pas des autorisations suffisantes pour accéder à cette ressource"));
                             return;
@@ -867,9 +865,8 @@ namespace WebServiceCore.RestApi {
                                     }
                                     else {
                                         try {
-                                            TypeConverter converter = arg.ParamConverter;
-                                            if (converter != null) {
-                                                argsValue[argsIndex] = converter.ConvertFromString(data);
+                                            if (arg.ParamConverter != null) {
+                                                argsValue[argsIndex] = arg.ParamConverter.ConvertFromString(data);
                                             }
                                             else {
                                                 using (StringReader readerData = new StringReader(data)) {
@@ -937,8 +934,7 @@ namespace WebServiceCore.RestApi {
                             ((IRestApiResult)value).ConfigureResponse(lnk);
                         }
                         else if (value is Stream) {
-                            Stream valueStream = (Stream)value;
-                            lnk.ConfigureResponseStream(valueStream, lnk.ContentType, lnk.ResponseCode, true);
+                            lnk.ConfigureResponseStream((Stream)value, lnk.ContentType, lnk.ResponseCode, true);
                         }
                         else {
                             ConfigureResponse(lnk, lnk.ResponseCode, returnEncoding, value);
@@ -982,10 +978,7 @@ namespace WebServiceCore.RestApi {
                     int argIndex = 0;
                     foreach (var param in argsValue) {
                         if (argsDispose[argIndex]) {
-                            IDisposable disposable = param as IDisposable;
-                            if (disposable != null) {
-                                disposable.Dispose();
-                            }
+                            (param as IDisposable)?.Dispose();
                         }
                         if (cleanupCallbacks[argIndex] != null) {
                             cleanupCallbacks[argIndex]();
