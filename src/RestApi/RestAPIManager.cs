@@ -802,7 +802,7 @@ namespace WebServiceCore.RestApi {
                                 else {
                                     using (MemoryStream inMemory = new MemoryStream()) {
                                         // Taille en octets maximale à prendre en compte, on le fait parce qu'on a pas de sécurité configurée dans l'arborescence
-                                        const long hardLimit = 500 * 1024 * 1024;
+                                        const long hardLimit = MAX_JSON_SIZE * 1024 * 1024;
                                         byte[] copyBuffer = new byte[4 * 8192];
                                         int bRead = 0;
                                         long total = 0;
