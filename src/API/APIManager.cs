@@ -46,7 +46,7 @@ namespace WebServiceCore.API
             public readonly HttpServer HttpServer;
             public readonly Type AskingType;
             /// <summary>
-            /// Never assigned in the shown constructor, so it stays false.
+            /// Never assigned, so it stays false.
             /// </summary>
             public readonly bool UserSpace;
             public Object InstanceResolved;

@@ -573,8 +573,8 @@ namespace WebServiceCore.RestApi {
             }));
         }
 
-        private OpenApiDocument BuildOADoc(HttpRequest lnk, string apiTitle, string basePath, IEnumerable<string> hosts, Documentation doc, bool generatePrivateDoc) {
-            OpenAPIAutoBuilder builder = new OpenAPIAutoBuilder(lnk, this, generatePrivateDoc);
+        private OpenApiDocument BuildOADoc(HttpRequest request, string apiTitle, string basePath, IEnumerable<string> hosts, Documentation doc, bool generatePrivateDoc) {
+            OpenAPIAutoBuilder builder = new OpenAPIAutoBuilder(request, this, generatePrivateDoc);
             var openapi = builder.BuildDocumentation(basePath, doc);
             foreach (var host in hosts) {
                 openapi.Servers.Add(new OpenApiServer() { Url = host + basePath });
