@@ -12,7 +12,6 @@ using Microsoft.OpenApi.Writers;
 using Newtonsoft.Json;
 using RepGestionBase;
 using System;
-using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using EmbeddedHttpServer.Methods;
 using EmbeddedHttpServer.Utils;
 using LoadResources;
 using System.Collections.Concurrent;
 using EmbeddedHttpServer.Core;
-using IOLicence;
 using TemplateObjet;
-using WebServiceCore.RestApi;
 
 namespace WebServiceCore.RestApi
 {
